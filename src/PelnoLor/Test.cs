@@ -401,7 +401,7 @@ namespace PelnoLor
                 return Test.TestCompleted;
             }
 
-            byte[] WriteBuff = new byte[4];
+            byte[] WriteBuff = new byte[1];
             WriteBuff[0] = 45;
 
             int NoBytesWritten;
@@ -414,7 +414,7 @@ namespace PelnoLor
                 return Test.TestCompleted;
             }
 
-            byte[] ReadBuff = new byte[1];
+            byte[] ReadBuff = new byte[4];
             int NoBytesRead;
             Status = Device.Read(ReadBuff, out NoBytesRead);
             if (Status != Constants.ERROR_SUCCESS)
@@ -1130,7 +1130,7 @@ namespace PelnoLor
 
             InsertText(LineCount++, "");
             InsertText(LineCount++, "");
-            InsertText(LineCount++, "                *** Read A/D Values ***");
+            InsertText(LineCount++, "            *** Receive Error Rate Mode ***");
             InsertText(LineCount++, "");
             InsertText(LineCount++, "");
             SampleLine = LineCount;
