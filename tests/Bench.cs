@@ -217,6 +217,13 @@ namespace PelnoLor.Tests
             Window.Dispose();
             Application.DoEvents();
             Directory.SetCurrentDirectory(Output);
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
             Assert.Empty(m_LeftOpen);
         }
     }
