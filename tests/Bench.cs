@@ -97,15 +97,15 @@ namespace PelnoLor.Tests
         }
 
         /// <summary>
-        /// Opens the menu's drop-down (the Devices menu is rebuilt on opening) and lists it. The
-        /// drop-down is opened itself, since Mono's button does not open an empty one.
+        /// Opens the menu through its button as a click does (the Devices menu is rebuilt on
+        /// opening) and lists it.
         /// </summary>
         public List<ToolStripItem> Items(string MenuName)
         {
             ToolStripDropDownButton Button = Menu(MenuName);
-            Button.DropDown.Show(Window, 0, 0);
+            Button.ShowDropDown();
             List<ToolStripItem> Found = Button.DropDownItems.Cast<ToolStripItem>().ToList();
-            Button.DropDown.Close();
+            Button.HideDropDown();
             return Found;
         }
 

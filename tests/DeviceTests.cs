@@ -32,12 +32,19 @@ namespace PelnoLor.Tests
                 Assert.Equal(new[] { "MELRORIAUsb0", "MELRORIAUsb1" }, B.Items("Devices").Select(i => i.Text).OrderBy(n => n));
 
                 B.Choose("Devices", "MELRORIAUsb0");
+                Assert.Equal("Device Status: MELRORIAUsb0 selected", B.Status);
                 B.Unplug("r0");
                 Assert.True(B.WaitFor(() => B.Status == "Device Status: MELRORIAUsb0 has been removed from the system."), B.Status);
                 Assert.Equal(new[] { "MELRORIAUsb1" }, B.Items("Devices").Select(i => i.Text));
 
                 B.Unplug("r1");
                 Assert.True(B.WaitFor(() => B.Status == "Device Status: No devices found"), B.Status);
+                Assert.Empty(B.Items("Devices"));
+
+                B.Plug("r2");
+                Assert.True(B.WaitFor(() => B.Items("Devices").Count == 1));
+                B.Choose("Devices", "MELRORIAUsb2");
+                Assert.Equal("Device Status: MELRORIAUsb2 selected", B.Status);
             }
         }
 

@@ -351,7 +351,7 @@ namespace PelnoLor
                 m_DeviceDropDownButton.DropDown.Items.Clear();
                 // The list is rebuilt on every opening so it follows plug and unplug events. The
                 // items added below are replaced the first time the menu opens.
-                m_DeviceDropDownButton.DropDown.Opening += new CancelEventHandler(deviceButton_Opening);
+                m_DeviceDropDownButton.DropDownOpening += new EventHandler(deviceButton_Opening);
 
                 // Create a menu of the current devices
                 for (int iDevice = m_DeviceList.DeviceCount(), i = 0; i < iDevice; i++)
@@ -463,11 +463,11 @@ namespace PelnoLor
 
 
         // Callback function for the args specifed in deviceButton_Opening
-        private void deviceButton_Opening(Object sender, CancelEventArgs e)
+        private void deviceButton_Opening(Object sender, EventArgs e)
         {
             try
             {
-                ToolStripDropDown currentDropDown = (ToolStripDropDown)sender;
+                ToolStripDropDown currentDropDown = ((ToolStripDropDownItem) sender).DropDown;
                 // Clearing first drops the previous buttons along with their check marks, so a
                 // check mark never survives to the next opening.
                 currentDropDown.Items.Clear();
