@@ -136,6 +136,21 @@ namespace PelnoLor.Tests
         {
             using (Bench B = new Bench("r0"))
             {
+                // 400 samples taken beforehand make the radio's next error count 401 / 3 = 133,
+                // sent as the bytes 0x01, 0x05
+                USBDevice Probe = new USBDevice(B.RadioPath("r0"));
+                byte[] Squelch = { 253 }, Reply = new byte[2];
+                int Count;
+                Assert.Equal(Constants.ERROR_SUCCESS, Probe.OpenDeviceHandle());
+                Probe.HookDevice();
+                for (int i = 0; i < 400; i++)
+                {
+                    Probe.IOCTLOut(Squelch, out Count);
+                    Assert.Equal(Constants.ERROR_SUCCESS, Probe.Read(Reply, out Count));
+                }
+                Probe.UnhookDevice();
+                Probe.CloseDeviceHandle();
+
                 B.Answer("Analog Receive Parameters", Bench.Fill("1", "1234"));
                 B.Run("Receive Error Rate Mode", "Error Count: 0x");
                 Assert.Contains("*** Receive Error Rate Mode ***", B.Lines);
@@ -145,6 +160,8 @@ namespace PelnoLor.Tests
 
                 Assert.True(B.Shows("Test complete"));
                 Assert.True(B.WaitFor(() => !B.StopButton.Enabled));
+                // The newest count is on top, the first one last
+                Assert.Equal("Error Count: 0x85", B.Lines.Last(l => l.StartsWith("Error Count:")));
             }
         }
 

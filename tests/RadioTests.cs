@@ -63,15 +63,22 @@ namespace PelnoLor.Tests
             }
         }
 
+        /// <summary>
+        /// The radio is tuned first, so its squelch average is 0x0100 + n % 16 and its signal
+        /// strength mantissa 5 + n % 8 with exponent 2.
+        /// </summary>
         [Theory]
-        [InlineData("Read Rcv Signal Strength", "Signal Strength:")]
-        [InlineData("Read Squelch Average", "Avg Squelch Value: 0xF")]
-        [InlineData("Read A/D Value", "A/D Value: 0x0")]
-        public void SamplingTestsCountSamplesUntilStop(string Test, string Sample)
+        [InlineData("Read Rcv Signal Strength", "Signal Strength:", "^Signal Strength: (5|6|7|8|9|10|11|12) E 2$")]
+        [InlineData("Read Squelch Average", "Avg Squelch Value:", "^Avg Squelch Value: 0x10[0-9A-F]$")]
+        [InlineData("Read A/D Value", "A/D Value:", "^A/D Value: 0x0$")]
+        public void SamplingTestsCountSamplesUntilStop(string Test, string Sample, string Format)
         {
             using (Bench B = new Bench("r0"))
             {
-                B.Run(Test, Sample);
+                B.Answer("Analog Receive Parameters", Bench.Fill("2", "0A05"));
+                B.Run("Enable Analog Receive Path", "Test completed successfully");
+                B.Choose("Tests", Test);
+                Assert.True(B.Shows(Sample));
                 Assert.True(B.StopButton.Enabled);
                 Assert.True(B.WaitFor(() => B.SamplesTaken() >= 3));
 
@@ -82,6 +89,7 @@ namespace PelnoLor.Tests
                 int Taken = B.SamplesTaken();
                 B.WaitFor(() => false, 200);
                 Assert.Equal(Taken, B.SamplesTaken());
+                Assert.All(B.Lines.Where(l => l.StartsWith(Sample)), l => Assert.Matches(Format, l));
             }
         }
 

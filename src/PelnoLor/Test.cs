@@ -1026,7 +1026,7 @@ namespace PelnoLor
                 SamplesTaken++;
 
                 UpdateText(SampleLine, "                   Samples Taken: " + SamplesTaken);
-                InsertText(LineCount, "                 Avg Squelch Value: 0x" + ReadBuff[0].ToString("X") + ReadBuff[1].ToString("X"));
+                InsertText(LineCount, "                 Avg Squelch Value: 0x" + ReadBuff[0].ToString("X") + ReadBuff[1].ToString("X2"));
 
                 System.Threading.Thread.Sleep(10);
             }
@@ -1213,7 +1213,7 @@ namespace PelnoLor
                 ErrorCountValue = ((ReadBuff[0] & 0x0F) << 7);
                 ErrorCountValue += ReadBuff[1];
 
-                InsertText(LineCount, "                Error Count: 0x" + ReadBuff[0].ToString("X") + ReadBuff[1].ToString("X"));
+                InsertText(LineCount, "                Error Count: 0x" + ErrorCountValue.ToString("X"));
 
                 System.Threading.Thread.Sleep(10);
             }
