@@ -93,6 +93,26 @@ namespace PelnoLor.Tests
         }
 
         [Fact]
+        public void ClosingTheWindowDisposesAShownDialog()
+        {
+            using (Bench B = new Bench("r0"))
+            {
+                Form Shown = null;
+                B.Answer("Transmit Parameters", Dialog =>
+                {
+                    Shown = Dialog;
+                    Bench.Cancel(Dialog);
+                });
+                B.Run("Transmit", "Test canceled");
+
+                B.Window.Close();
+
+                Assert.True(B.WaitFor(() => B.Window.IsDisposed));
+                Assert.True(Shown.IsDisposed);
+            }
+        }
+
+        [Fact]
         public void UploadFirmwareReadsTheBlocksAndReportsBlocksOutsideTheEEPROM()
         {
             using (Bench B = new Bench("r0"))

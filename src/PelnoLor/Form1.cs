@@ -73,6 +73,10 @@ namespace PelnoLor
 			{
 				components.Dispose();
 			}
+            if (disposing)
+            {
+                m_Test.Dispose();
+            }
 
 			base.Dispose( disposing );
 		}

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace PelnoLor
 {
-    public class Test
+    public class Test : IDisposable
     {
         public struct ThreadContext
         {
@@ -1371,6 +1371,20 @@ namespace PelnoLor
                                     "Method: " + except.TargetSite.Name;
                 Msg.DisplayException(ErrorStr);
             }
+        }
+
+        /// <summary>
+        /// Form1 calls this on the window's thread when it is disposed, so the dialogs are not
+        /// left for the finalizer, which runs after the window toolkit has shut down.
+        /// </summary>
+        public void Dispose()
+        {
+            m_ParmDlg.Dispose();
+            m_TransmitDlg.Dispose();
+            m_DACDlg.Dispose();
+            m_AnalogRcvDlg.Dispose();
+            m_TestPatternDlg.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
