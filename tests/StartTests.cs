@@ -13,7 +13,8 @@ namespace PelnoLor.Tests
                 Assert.Equal("MIREVEL Wireless Diagnostics", B.Window.Text);
                 Assert.Equal(new[] { "&Devices", "&Tests", "&Utilities", "&Help" },
                              B.Window.MainMenuStrip.Items.Cast<System.Windows.Forms.ToolStripItem>().Select(i => i.Text));
-                Assert.Equal(new Test(B.Window.Handle).m_TestList.Select(t => t.TestName), B.Items("Tests").Select(i => i.Text));
+                using (Test Listed = new Test(B.Window.Handle))
+                    Assert.Equal(Listed.m_TestList.Select(t => t.TestName), B.Items("Tests").Select(i => i.Text));
                 Assert.Equal(16, B.Items("Tests").Count);
                 Assert.Equal("Device Status: No device selected", B.Status);
             }
