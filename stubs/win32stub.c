@@ -16,6 +16,9 @@
  * SendMessage hands the message to WindowMessages.Send in Win32Stub.dll (beside this library),
  * through Mono's embedding API; that runs the window's WndProc on its own thread and waits.
  *
+ * A command shorter than its form (243 transmit: bandwidth, frequency high and low, power level)
+ * is refused with ERROR_INVALID_PARAMETER.
+ *
  * The radio answers the commands below (first byte sent, then the reply read). The two sampled
  * readings are computed from the state that earlier commands set and a sample counter n, which
  * counts every sample taken since the last Reset:
@@ -716,7 +719,7 @@ static void SetReply(Radio *R, const uint8_t *Bytes, int Count)
 static int Command(Radio *R, const uint8_t *In, DWORD Size)
 {
     static const DWORD Lengths[256] = { [40] = 1, [43] = 1, [44] = 1, [45] = 1, [240] = 1, [241] = 1, [253] = 1,
-                                        [244] = 1, [243] = 4, [50] = 4, [254] = 4, [251] = 3, [250] = 2, [249] = 2 };
+                                        [244] = 1, [243] = 5, [50] = 4, [254] = 4, [251] = 3, [250] = 2, [249] = 2 };
     uint8_t Reply[16];
 
     if (Size == 0 || Lengths[In[0]] == 0 || Size < Lengths[In[0]])

@@ -545,13 +545,14 @@ namespace PelnoLor
                 return Test.TestCompleted;
             }
 
-            byte[] WriteBuff = new byte[4];
+            byte[] WriteBuff = new byte[5];
             WriteBuff[0] = 243;
             WriteBuff[1] = BandWidthCode;
             // The 16-bit frequency code is sent high byte first. For example, 0x1234 goes out as
             // 0x12 and then 0x34.
             WriteBuff[2] = (byte) (FrequencyCode >> 8);
             WriteBuff[3] = (byte) (FrequencyCode & 0x00FF);
+            WriteBuff[4] = PowerLevelCode;
 
             int NoBytesWritten;
             Status = Device.IOCTLOut(WriteBuff, out NoBytesWritten);
@@ -1184,6 +1185,7 @@ namespace PelnoLor
             {
                 UpdateText(FailedLine, "      Failed to issue the command. Status: " + Status);
                 UpdateText(CurrentLine, "              Test failed");
+                Device.UnhookDevice();
                 return Test.TestCompleted;
             }
 
@@ -1364,6 +1366,7 @@ namespace PelnoLor
                 m_TransmitDlg.Dispose();
                 m_DACDlg.Dispose();
                 m_AnalogRcvDlg.Dispose();
+                m_TestPatternDlg.Dispose();
             }
             catch (Exception except)
             {
