@@ -105,7 +105,7 @@ public class DevList
                     // A nonzero status is reported but still counts as a successful delete.
                     Status = DeviceNotify.UnregisterNotification(DeviceItem.m_hNotify);
 
-                    if (Status != 0)
+                    if (Status != Constants.ERROR_SUCCESS)
                     {
                         string Error;
 
@@ -158,7 +158,7 @@ public class DevList
                 D.CloseDeviceHandle();;
 
                 Status = DeviceNotify.UnregisterNotification(D.m_hNotify);
-                if (Status != 0)
+                if (Status != Constants.ERROR_SUCCESS)
                 {
                     string Error;
 

@@ -240,7 +240,7 @@ namespace PelnoLor
                     // Only a handle other than -1 is unregistered. A nonzero return is reported,
                     // but shutdown continues.
                     iRslt = DeviceNotify.UnregisterNotification(m_hInterfaceNotify);
-                    if (iRslt != 0)
+                    if (iRslt != Constants.ERROR_SUCCESS)
                     {
                         ErrMsg = "Form1::WndProc: Failed to unregister for device notification. Status: " + iRslt;
                         Msg.DisplayErrorMessage(ErrMsg);
@@ -571,9 +571,9 @@ namespace PelnoLor
                 iRslt = m_Test.ExecuteTest(m_SelectedTest, ref m_SelectedDevice);
 
                 // Indicate that a test is in progress and enable the "Stop" button
-                if (iRslt == 1)
+                if (iRslt == Test.TestStarted)
                 {
-                    // Only a result of 1 counts as started. Any other value leaves the menus
+                    // Only TestStarted counts as started. Any other value leaves the menus
                     // usable and Stop disabled.
                     m_TestInProgress = true;
                     stopButton.Enabled = true;
