@@ -155,7 +155,7 @@ public class DevList
                 // to read that slot on the next pass. Every device is visited and the loop ends
                 // with the list empty.
                 ii--;
-                D.CloseDeviceHandle();;
+                D.CloseDeviceHandle();
 
                 Status = DeviceNotify.UnregisterNotification(D.m_hNotify);
                 if (Status != Constants.ERROR_SUCCESS)

@@ -1425,7 +1425,7 @@ namespace PelnoLor
                 // A new thread is created on every call. Only the last one is kept in
                 // m_TestThread.
                 m_TestThread = new Thread(TestThread);
-                m_TestThread.Start((Object)Context);
+                m_TestThread.Start(Context);
                 return Test.TestStarted;
             }
             else
@@ -1572,7 +1572,7 @@ namespace PelnoLor
             for (int i = 0; i < strText.Length; i++ )
             {
                 ch = strText[i];   // Current hex char
-                wVal = (UInt16) ch;   // Value to add
+                wVal = ch;   // Value to add
                          
                 // The ranges are the character codes of '0'-'9', 'a'-'f' and 'A'-'F'. Each digit
                 // maps to 0-15.
