@@ -1850,11 +1850,11 @@ namespace PelnoLor
                 return Test.TestCompleted;
             }
 
-            int BlockCount;
+            int IterationIndex;
             int BlockIndex;
-            for (BlockCount = 0; BlockCount < NoIterations; BlockCount++)
+            for (IterationIndex = 0; IterationIndex < NoIterations; IterationIndex++)
             {
-                UpdateText(IterationLineNumber, "              Read iteration: " + (BlockCount + 1) + " of " + NoIterations);
+                UpdateText(IterationLineNumber, "              Read iteration: " + (IterationIndex + 1) + " of " + NoIterations);
                 // Each iteration restarts at the first block, so every pass reads the same address
                 // range.
                 ushort BlockAdd = StartBlockAdd;
@@ -2012,10 +2012,10 @@ namespace PelnoLor
                 BlockAdd += Test.EEPROMBlockSize;
             }
 
-            int BlockCount;
-            for (BlockCount = 0; BlockCount < NoIterations; BlockCount++)
+            int IterationIndex;
+            for (IterationIndex = 0; IterationIndex < NoIterations; IterationIndex++)
             {
-                UpdateText(IterationLineNumber, "              Write iteration: " + (BlockCount + 1) + " of " + NoIterations);
+                UpdateText(IterationLineNumber, "              Write iteration: " + (IterationIndex + 1) + " of " + NoIterations);
                 // The address is reset per iteration, so every pass rewrites the same range.
                 BlockAdd = StartBlockAdd;
 
